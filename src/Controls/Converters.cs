@@ -223,7 +223,7 @@ namespace DeltaSquad.Controls
             catch { }
             return false;
         }
-        public static JsonArray Arr(JsonNode? node, string key)
+        public static JsonArray Arr(JsonNode? node, string key = "")
         {
             // A node that is itself an array is returned as-is and the key is ignored.
             if (node is JsonArray a) return a;

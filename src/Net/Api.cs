@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 // 服务端统一响应包 { code, msg, data }；code == 200 成功。
 public static class Api
 {
-    public const string BASE = "https://api.deltasquad.example";
+    public static readonly string BASE = Environment.GetEnvironmentVariable("DELTASQUAD_API") ?? "https://api.deltasquad.example";
 
     private static readonly HttpClient HTTP = new()
     {

@@ -105,9 +105,7 @@ public partial class MatchDetailWindow : Window
             // are read-only.
             if (status == 0)
             {
-                // Because of this visibility rule, the full-state text and disabled state below
-                // never show.
-                BtnSignup.Visibility = (!signedUp && !full) ? Visibility.Visible : Visibility.Collapsed;
+                BtnSignup.Visibility = !signedUp ? Visibility.Visible : Visibility.Collapsed;
                 BtnSignup.IsEnabled = !full;
                 BtnSignup.Content = full ? "报名人数已满" : "我要报名";
                 BtnCancelSignup.Visibility = signedUp ? Visibility.Visible : Visibility.Collapsed;

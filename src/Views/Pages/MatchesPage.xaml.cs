@@ -57,7 +57,7 @@ public partial class MatchesPage : UserControl, IRefreshable
             TypeTabs.Children.Add(_typeTabs[i]);
         }
 
-        if (Session.IsManagerOrAdmin) BtnCreate.Visibility = Visibility.Visible;
+        if (Session.IsManagerOrAbove) BtnCreate.Visibility = Visibility.Visible;
         Loaded += async (_, _) => await RefreshAsync();
     }
 
