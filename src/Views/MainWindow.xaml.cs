@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-            var txt = await http.GetStringAsync("https://app.taldatix.example/delta/version.json");
+            var txt = await http.GetStringAsync(Environment.GetEnvironmentVariable("DELTASQUAD_UPDATE_URL") ?? "https://app.taldatix.example/delta/version.json");
             JsonObject? root;
             // An unparsable version file is ignored just like a network failure.
             try { root = JsonNode.Parse(txt) as JsonObject; }
