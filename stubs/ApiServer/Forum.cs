@@ -9,6 +9,11 @@ static class Forum
     {
         Post FindPost(long id) => db.Posts.FirstOrDefault(p => p.Id == id) ?? throw new Refusal(404, "帖子不存在");
         Reply FindReply(long id) => db.Replies.FirstOrDefault(r => r.Id == id) ?? throw new Refusal(404, "回复不存在");
+        IResult ToggleLike(HashSet<long> likes, long me)
+        {
+            if (!likes.Add(me)) likes.Remove(me);
+            return Ok(new { liked = likes.Contains(me), likeCount = likes.Count });
+        }
 
         app.MapGet("/api/forum/boards", (HttpContext ctx) =>
         {
@@ -62,12 +67,7 @@ static class Forum
         });
 
         app.MapPost("/api/forum/post/{id}/like", (HttpContext ctx, long id) =>
-        {
-            var me = db.Me(ctx);
-            var post = FindPost(id);
-            if (!post.Likes.Add(me.Id)) post.Likes.Remove(me.Id);
-            return Ok(new { liked = post.Likes.Contains(me.Id), likeCount = post.Likes.Count });
-        });
+            ToggleLike(FindPost(id).Likes, db.Me(ctx).Id));
 
         app.MapGet("/api/forum/post/{id}/replies", (HttpContext ctx, long id) =>
         {
@@ -87,12 +87,7 @@ static class Forum
         });
 
         app.MapPost("/api/forum/reply/{id}/like", (HttpContext ctx, long id) =>
-        {
-            var me = db.Me(ctx);
-            var reply = FindReply(id);
-            if (!reply.Likes.Add(me.Id)) reply.Likes.Remove(me.Id);
-            return Ok(new { liked = reply.Likes.Contains(me.Id), likeCount = reply.Likes.Count });
-        });
+            ToggleLike(FindReply(id).Likes, db.Me(ctx).Id));
 
         app.MapDelete("/api/forum/reply/{id}", (HttpContext ctx, long id) =>
         {

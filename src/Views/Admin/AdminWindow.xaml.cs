@@ -66,23 +66,22 @@ public partial class AdminWindow : Window
     // 封禁（Tag 1）/ 解封（Tag 0）
     private async void Status_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not FrameworkElement { DataContext: UserRow u, Tag: string tag }) return;
-        try
-        {
-            await Api.PutJsonAsync($"/api/admin/users/{u.Id}/status", new JsonObject { ["status"] = int.Parse(tag) });
-            Toast.Show(this, "操作成功");
-            await LoadUsers(_userPage);
-        }
-        catch (Exception ex) { Toast.Error(this, ex); }
+        if (sender is FrameworkElement { DataContext: UserRow u, Tag: string tag })
+            await UpdateUser($"/api/admin/users/{u.Id}/status", new JsonObject { ["status"] = int.Parse(tag) });
     }
 
     // 设为队长（Tag manager）/ 设为普通（Tag user）
     private async void Role_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not FrameworkElement { DataContext: UserRow u, Tag: string role }) return;
+        if (sender is FrameworkElement { DataContext: UserRow u, Tag: string role })
+            await UpdateUser($"/api/admin/users/{u.Id}/role", new JsonObject { ["role"] = role });
+    }
+
+    private async Task UpdateUser(string path, JsonObject body)
+    {
         try
         {
-            await Api.PutJsonAsync($"/api/admin/users/{u.Id}/role", new JsonObject { ["role"] = role });
+            await Api.PutJsonAsync(path, body);
             Toast.Show(this, "操作成功");
             await LoadUsers(_userPage);
         }
