@@ -266,8 +266,9 @@ namespace DeltaSquad.Controls
                     // at the same address shows the new picture.
                     bmp.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
                     bmp.EndInit();
-                    // Freezing makes the bitmap read-only, so it can be shared across threads.
-                    bmp.Freeze();
+                    // Freezing makes the bitmap read-only, so it can be shared across threads. A bitmap
+                    // still downloading from an http(s) address can't be frozen, so it is left as is.
+                    if (!bmp.IsDownloading) bmp.Freeze();
                     var img = new Image { Source = bmp, Width = size, Height = size, Stretch = Stretch.UniformToFill };
                     img.Clip = new EllipseGeometry(new Point(size / 2, size / 2), size / 2, size / 2);
                     return img;
@@ -300,7 +301,7 @@ namespace DeltaSquad.Controls
                 bmp.UriSource = new Uri(Api.Media(url!));
                 bmp.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
                 bmp.EndInit();
-                bmp.Freeze();
+                if (!bmp.IsDownloading) bmp.Freeze();
                 var img = new Image { Source = bmp, Width = size, Height = size, Stretch = Stretch.UniformToFill };
                 img.Clip = new RectangleGeometry(new Rect(0, 0, size, size), radius, radius);
                 return img;

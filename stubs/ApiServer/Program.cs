@@ -4,11 +4,15 @@
 //   dotnet run --project stubs/ApiServer --urls http://127.0.0.1:5080
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.StaticFiles;
 using static Store;
 
 var builder = WebApplication.CreateBuilder(args);
+// The client sets no upload size limit, so neither the web server nor the form reader caps a body.
+builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = null);
+builder.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = long.MaxValue);
 var app = builder.Build();
 var db = new Store(app.Configuration);
 var uploads = app.Configuration["Uploads:Folder"] is { Length: > 0 } folder ? folder : Path.Combine(Path.GetTempPath(), "deltasquad-uploads");

@@ -39,8 +39,12 @@ public partial class CreatePostWindow : Window
     void Emoji_Click(object s, RoutedEventArgs e)
     {
         var ew = new EmojiWindow(Emojis) { Owner = this };
-        if (ew.ShowDialog() == true)
-            TContent.Text = TContent.Text.Insert(TContent.CaretIndex, ew.Result);
+        if (ew.ShowDialog() != true) return;
+        // Focus first: the placeholder's GotFocus clears the hint before the emoji goes in.
+        TContent.Focus();
+        var at = TContent.CaretIndex;
+        TContent.Text = TContent.Text.Insert(at, ew.Result);
+        TContent.CaretIndex = at + ew.Result.Length;
     }
 
     async void Img_Click(object s, RoutedEventArgs e)

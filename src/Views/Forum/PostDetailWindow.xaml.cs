@@ -66,6 +66,8 @@ public partial class PostDetailWindow : Window
                     _replies.Add(new ReplyRow(o, J.Num(J.Obj(o, "author"), "id") == Session.UserId || Session.IsAdmin));
             ReplyList.ItemsSource = _replies;
             NoReplyText.Visibility = _replies.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            _post["replyCount"] = _replies.Count;
+            ShowPost();
         }
         catch (Exception ex) { Toast.Error(this, ex); }
     }

@@ -169,10 +169,10 @@ public partial class ProfileWindow : Window
         {
             await Api.DeleteJsonAsync("/api/user/deactivate", new JsonObject { ["password"] = pwd });
             Toast.Show(this, "账号已注销");
-            // Session is cleared before opening the login window so it starts signed out.
+            // Session is cleared before the login window opens so it starts signed out; ForceLogin
+            // also closes MainWindow and every other window.
             Session.Clear();
-            new LoginWindow().Show();
-            Close();
+            App.ForceLogin();
         }
         catch (System.Exception ex) { Toast.Error(this, ex); }
     }
