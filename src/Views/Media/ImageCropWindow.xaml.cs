@@ -101,6 +101,10 @@ namespace DeltaSquad.Views.Media {
                 int cropY = (int)((rly - offY) / scale);
                 int cropW = (int)(rlw / scale);
                 int cropH = (int)(rlh / scale);
+                // A selection starting in the empty band left of or above the image loses that
+                // band's part, so its far edge stays where it was drawn.
+                if (cropX < 0) cropW += cropX;
+                if (cropY < 0) cropH += cropY;
                 // Clamping keeps the rectangle inside the bitmap when the selection covers the
                 // empty bands around the image, so CroppedBitmap gets valid bounds.
                 cropX = Math.Clamp(cropX, 0, _bitmap.PixelWidth - 1);

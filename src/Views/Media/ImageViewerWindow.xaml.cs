@@ -19,10 +19,10 @@ namespace DeltaSquad.Views.Media {
         public ImageViewerWindow(List<BitmapImage> images, int index = 0) {
             InitializeComponent();
             _images = images ?? new List<BitmapImage>();
-            // Clamps the start index into range; an empty list gives 0, and ShowCurrent then
-            // closes the window.
+            // Clamps the start index into range; an empty list gives 0, and ShowCurrent then closes
+            // the window once it is loaded, so the caller's ShowDialog never meets a closed window.
             _index = System.Math.Clamp(index, 0, System.Math.Max(0, _images.Count - 1));
-            ShowCurrent();
+            Loaded += (_, _) => ShowCurrent();
         }
 
         private void ShowCurrent() {

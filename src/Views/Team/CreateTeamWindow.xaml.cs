@@ -38,9 +38,11 @@ public partial class CreateTeamWindow : Window
         try
         {
             var r = await Api.UploadAsync("/api/upload/image", "file", crop.ResultPath);
-            // A response without a string "url" leaves _logo empty, so the box is redrawn with no
-            // logo and no success toast appears.
-            _logo = r?["url"]?.GetValue<string>() ?? "";
+            // A response without a string "url" keeps the logo uploaded before, and no success
+            // toast appears.
+            var url = r?["url"]?.GetValue<string>() ?? "";
+            if (string.IsNullOrEmpty(url)) return;
+            _logo = url;
             LogoBox.Child = AvatarUtil.Logo(_logo, 72, 10);
             if (!string.IsNullOrEmpty(_logo)) Toast.Show(this, "Logo 已上传", false);
         }

@@ -32,9 +32,10 @@ public partial class TeamEditWindow : Window
         try
         {
             var res = await Api.UploadAsync("/api/upload/image", "file", dlg.FileName);
-            // A response without "url" clears the logo to "" rather than keeping the old one; the
-            // toast only appears when a url came back.
-            _logo = res?["url"]?.GetValue<string>() ?? "";
+            // A response without "url" keeps the old logo and shows no toast.
+            var url = res?["url"]?.GetValue<string>() ?? "";
+            if (string.IsNullOrEmpty(url)) return;
+            _logo = url;
             LogoBox.Child = AvatarUtil.Logo(_logo, 72, 10);
             // Uploading only stores the url locally; the team keeps its old logo until Ok_Click
             // sends it.

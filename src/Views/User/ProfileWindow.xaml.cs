@@ -42,9 +42,11 @@ public partial class ProfileWindow : Window
         try
         {
             var up = await Api.UploadAsync("/api/upload/image", "file", dlg.FileName);
-            // A missing or empty "url" in the upload reply aborts before the profile is touched.
-            _avatar = up?["url"]?.GetValue<string>() ?? "";
-            if (string.IsNullOrEmpty(_avatar)) { Toast.Show(this, "上传失败", true); return; }
+            // A missing or empty "url" in the upload reply aborts before the avatar or the profile
+            // is touched.
+            var url = up?["url"]?.GetValue<string>() ?? "";
+            if (string.IsNullOrEmpty(url)) { Toast.Show(this, "上传失败", true); return; }
+            _avatar = url;
             // The avatar is saved at once with the current form fields, so unsaved edits to the
             // other fields are sent too.
             var r = await Api.PutJsonAsync("/api/user/profile", new JsonObject
