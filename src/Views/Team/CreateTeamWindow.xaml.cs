@@ -44,7 +44,7 @@ public partial class CreateTeamWindow : Window
             if (string.IsNullOrEmpty(url)) return;
             _logo = url;
             LogoBox.Child = AvatarUtil.Logo(_logo, 72, 10);
-            if (!string.IsNullOrEmpty(_logo)) Toast.Show(this, "Logo 已上传", false);
+            Toast.Show(this, "Logo 已上传", false);
         }
         catch (Exception ex) { Toast.Error(this, ex); }
         finally { BtnLogo.IsEnabled = true; }

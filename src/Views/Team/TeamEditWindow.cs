@@ -39,7 +39,7 @@ public partial class TeamEditWindow : Window
             LogoBox.Child = AvatarUtil.Logo(_logo, 72, 10);
             // Uploading only stores the url locally; the team keeps its old logo until Ok_Click
             // sends it.
-            if (!string.IsNullOrEmpty(_logo)) Toast.Show(this, "Logo 已上传，保存后生效");
+            Toast.Show(this, "Logo 已上传，保存后生效");
         }
         catch (Exception ex) { Toast.Error(this, ex); }
         finally { BtnLogo.IsEnabled = true; }
