@@ -165,7 +165,7 @@ public partial class MainWindow : Window
         {
             var data = await Api.GetAsync("/api/notice/unread-count");
             // Reads "count", falling back to "unread", then 0 if neither key is present.
-            var count = (int)J.Num(data, "count", (int)J.Num(data, "unread"));
+            var count = (int)J.Num(data, "count", J.Num(data, "unread"));
             // The endpoint may also return a bare number, which then overrides the object lookup.
             if (data is System.Text.Json.Nodes.JsonValue) count = (int)data.GetValue<long>();
             UnreadBadge.Visibility = count > 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -124,7 +124,7 @@ public partial class ForumPage : UserControl, IRefreshable
         // Active is a plain property without change notification, so the view is refreshed to
         // re-run the DataTrigger.
         foreach (var b in _boards) b.Active = (b.Id == _boardId);
-        ((System.Windows.Data.CollectionView)BoardChips.Items).Refresh();
+        BoardChips.Items.Refresh();
     }
 
     private async System.Threading.Tasks.Task Load(int page)
