@@ -24,7 +24,7 @@ public partial class MatchesPage : UserControl, IRefreshable
         InitializeComponent();
 
         var labels = new[] { "全部", "报名中", "已结束", "已取消" };
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < _tabs.Length; i++)
         {
             // Tab index 0 maps to status -1 (no filter), so button i sends status i-1; UpdateTabs
             // relies on the same offset to highlight the selected tab.
@@ -43,7 +43,7 @@ public partial class MatchesPage : UserControl, IRefreshable
         }
 
         var typeLabels = new[] { "全部", "正式赛", "娱乐赛" };
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < _typeTabs.Length; i++)
         {
             var type = i switch { 1 => "official", 2 => "casual", _ => "" };
             _typeTabs[i] = new Button
@@ -68,7 +68,7 @@ public partial class MatchesPage : UserControl, IRefreshable
 
     private void UpdateTabs()
     {
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < _tabs.Length; i++)
         {
             bool selected = (i - 1) == _status;
             _tabs[i].Background = selected
@@ -78,7 +78,7 @@ public partial class MatchesPage : UserControl, IRefreshable
             _tabs[i].BorderBrush = (Brush)FindResource("DividerBrush");
             _tabs[i].BorderThickness = new Thickness(1);
         }
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < _typeTabs.Length; i++)
         {
             bool selected = (i == 0 && _matchType == "")
                          || (i == 1 && _matchType == "official")
